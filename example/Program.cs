@@ -23,8 +23,9 @@ try
         ?? throw new InvalidDataException($"The catalog has no package for {profile.Name}.");
     var manager = new ClientManager(args[1]);
     await downloader.DownloadAndInstallAsync(package, profile, manager, new ConsoleProgress());
-    Console.WriteLine($"\nInstalled {profile.Name} {package.Version} in {Path.Combine(manager.Root, profile.Id)}");
-    var repaired = LoginConfiguration.RepairKnownAddress(Path.Combine(manager.Root, profile.Id));
+    var folder = Path.Combine(manager.Root, profile.Id);
+    Console.WriteLine($"\nInstalled {profile.Name} {package.Version} in {folder}");
+    var repaired = LoginConfiguration.RepairKnownAddress(folder);
     Console.WriteLine(repaired ? "login.cfg: login server repaired" : "login.cfg: unchanged");
     Console.WriteLine("Assistants: " + string.Join(", ", AssistantCatalog.ForProfile(profile.Id).Select(a => a.Name)));
     return 0;

@@ -8,10 +8,10 @@ namespace Talvario.Launcher.Core.Tests;
 public sealed class PackageDownloaderTests : IDisposable
 {
     const string Url = "https://packages.test/uo1998.zip";
-    readonly string _root = Path.Combine(Path.GetTempPath(), "launcher-tests-" + Guid.NewGuid().ToString("N"));
+    readonly string _root = Directory.CreateTempSubdirectory("launcher-tests-").FullName;
     readonly Dictionary<string, byte[]> _served = new();
 
-    public void Dispose() { if (Directory.Exists(_root)) Directory.Delete(_root, true); }
+    public void Dispose() => Directory.Delete(_root, true);
 
     sealed class MemoryHandler(Dictionary<string, byte[]> served) : HttpMessageHandler
     {
@@ -48,9 +48,9 @@ public sealed class PackageDownloaderTests : IDisposable
     const string HttpsOnly = "Only HTTPS package URLs without embedded credentials are permitted.";
     static readonly string Sha = new('a', 64);
 
-    static string CatalogJson(int schemaVersion = 1, string packageUrl = Url, string sha256 = "", long size = 10, string? secondProfile = null)
+    static string CatalogJson(int schemaVersion = 1, string packageUrl = Url, string? sha256 = null, long size = 10, string? secondProfile = null)
     {
-        string Entry(string profileId) => $$"""{"profileId":"{{profileId}}","version":"1.0","url":"{{packageUrl}}","sha256":"{{(sha256 == "" ? Sha : sha256)}}","sizeBytes":{{size}}}""";
+        string Entry(string profileId) => $$"""{"profileId":"{{profileId}}","version":"1.0","url":"{{packageUrl}}","sha256":"{{sha256 ?? Sha}}","sizeBytes":{{size}}}""";
         return $$"""{"schemaVersion":{{schemaVersion}},"packages":[{{Entry("uo1998")}}{{(secondProfile == null ? "" : "," + Entry(secondProfile))}}]}""";
     }
 
