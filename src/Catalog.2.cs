@@ -81,7 +81,8 @@ public sealed record UoAssistLaunchPlan(
 
     public static UoAssistLaunchPlan Create(ClientProfile profile, string clientFolder, string assistantId = "uoassist-1.17.1")
     {
-        if (!Supports(profile.Id) || AssistantCatalog.Resolve(profile.Id, assistantId).Id == "none")
+        var assistantOption = AssistantCatalog.Resolve(profile.Id, assistantId);
+        if (!Supports(profile.Id) || assistantOption.Id == "none")
             throw new InvalidOperationException("UOAssist is not configured for this client.");
         var client = Path.GetFullPath(clientFolder);
         if (!File.Exists(Path.Combine(client, profile.Executable)))
@@ -90,7 +91,7 @@ public sealed record UoAssistLaunchPlan(
         // when the assistant id is exactly "uoassist".
         if (profile.Id == "uo1998")
         {
-            OriginalAgeAssistantFiles.Prepare(client, assistantId);
+            OriginalAgeAssistantFiles.Prepare(client, assistantOption.Id);
             return new UoAssistLaunchPlan(
                 client,
                 client,

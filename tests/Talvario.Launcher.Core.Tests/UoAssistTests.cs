@@ -59,6 +59,8 @@ public sealed class UoAssistTests : IDisposable
         File.WriteAllText(Path.Combine(_client, "CLIENT.EXE"), "not the updated client");
         Assert.Equal("UOAssist 1.17.1 requires the updated Classic 1.25.32 Original Age package.",
             Assert.Throws<InvalidOperationException>(() => UoAssistLaunchPlan.Create(Catalog.OriginalAge, _client)).Message);
+        Assert.Equal("UOAssist 1.17.1 requires the updated Classic 1.25.32 Original Age package.",
+            Assert.Throws<InvalidOperationException>(() => UoAssistLaunchPlan.Create(Catalog.OriginalAge, _client, "")).Message);
         Assert.Throws<InvalidOperationException>(() => OriginalAgeAssistantFiles.Files("uoassist-2"));
     }
 
