@@ -35,15 +35,15 @@ public static class UoAssistDefaults
         // The assistant is closed before its registry keys are touched.
         UoAssistPackage.EnsureAssistantClosed();
         // The 32-bit registry view is used, so the keys land under WOW6432Node on 64-bit Windows.
-        using var machine = Microsoft.Win32.RegistryKey.OpenBaseKey(
+        using var currentUser = Microsoft.Win32.RegistryKey.OpenBaseKey(
             Microsoft.Win32.RegistryHive.CurrentUser,
             Microsoft.Win32.RegistryView.Registry32);
-        using var globals = machine.CreateSubKey(GlobalsPath, true)
+        using var globals = currentUser.CreateSubKey(GlobalsPath, true)
             ?? throw new InvalidOperationException("Cannot open UOAssist settings.");
-        using var launcher = machine.CreateSubKey(LauncherPath, true)
+        using var launcher = currentUser.CreateSubKey(LauncherPath, true)
             ?? throw new InvalidOperationException("Cannot open launcher assistant settings.");
         Apply(new RegistrySettings(globals, launcher));
-        using var loader = machine.CreateSubKey(@"Software\Tugsoft\UOAssist", true)
+        using var loader = currentUser.CreateSubKey(@"Software\Tugsoft\UOAssist", true)
             ?? throw new InvalidOperationException("Cannot configure the UOAssist loader.");
         // The loader gets an absolute path, so a relative client path is resolved against the
         // launcher's current directory.
