@@ -5,10 +5,6 @@ using System.Linq;
 
 namespace Talvario.Launcher.Core;
 
-/// <summary>
-/// Files lists each file name with its expected SHA-256; Prepare treats a file as current only when
-/// its hash matches.
-/// </summary>
 public record ClientProfile(string Id, string Name, string Executable, string[] RequiredFiles);
 public record InstallRecord(string ProfileId, string Folder, Dictionary<string,string> Hashes, string? Version = null, string? PackageSha256 = null);
 
@@ -19,6 +15,8 @@ public record InstallRecord(string ProfileId, string Folder, Dictionary<string,s
 public static class OriginalAgeAssistantFiles
 {
     /// <summary>
+    /// Files lists each file name with its expected SHA-256; Prepare treats a file as current only when
+    /// its hash matches.
     /// Any id other than the two listed throws, so callers must pass a supported id before Prepare
     /// does anything.
     /// </summary>
