@@ -51,7 +51,7 @@ public static class UoAssistDefaults
         loader.SetValue("LoadStandard", 0, Microsoft.Win32.RegistryValueKind.DWord);
     }
 
-    // true Windows registry operations:
+    // The Windows registry store behind Apply:
     // HKCU\Software\Tugsoft\UOAssist\Globals.StackCloth and
     // HKCU\Software\ZalreRio\UOAssist stack-cloth defaults.
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
